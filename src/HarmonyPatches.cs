@@ -101,6 +101,16 @@ namespace BuildMenu
     [HarmonyPatch(typeof(BuildUi), "SelectPieceList")]
     internal static class TabTip { private static void Postfix() { Window.HideTip(); } }
 
+    // The piece tooltip follows the hovered cell, and leaves with the pointer.
+    [HarmonyPatch(typeof(BuildUi), "OnHoverPiece")]
+    internal static class HoverTip
+    {
+        private static void Postfix(BuildUiPieceButton button)
+        {
+            if (Plugin.Enabled.Value) Window.Hover(button != null ? button.Piece : null, button != null ? (UnityEngine.RectTransform)button.transform : null);
+        }
+    }
+
     // Selecting a group tag opens that group and closes the others; selecting
     // the open group again closes it. The tag buttons are then rebuilt.
     [HarmonyPatch(typeof(BuildUi), "OnSelectTag")]
