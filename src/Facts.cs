@@ -144,7 +144,8 @@ namespace BuildMenu
             "TimedDestruction", "InstanceRenderer", "Odin", "PieceBuildable"
         };
 
-        public static PieceFacts Read(Piece piece, string tool, Func<string, string> localize)
+        // The English name needs a lookup of its own; without one it stays empty.
+        public static PieceFacts Read(Piece piece, string tool, Func<string, string> localize, Func<string, string> english = null)
         {
             var go = piece.gameObject;
             var facts = new PieceFacts
@@ -153,6 +154,7 @@ namespace BuildMenu
                 Prefab = go.name,
                 Token = piece.m_name,
                 NameRu = localize(piece.m_name),
+                NameEn = english != null ? english(piece.m_name) : "",
                 CategoryId = (int)piece.m_category,
                 Category = piece.m_category.ToString(),
                 Usage = string.Join("|", Enum.GetValues(typeof(Piece.UsageTagFlags)).Cast<Piece.UsageTagFlags>()
