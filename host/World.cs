@@ -153,8 +153,9 @@ namespace Host
                 piece.m_craftingStation = Rows.Where(r => r.Facts.NameRu == f.Station || r.Facts.NameEn == f.Station)
                     .Select(r => scene.GetPrefab(r.Facts.Prefab)?.GetComponent<CraftingStation>()).FirstOrDefault(s => s != null);
             var loc = Localization.instance;
-            loc.AddWord("English", f.Token.TrimStart('$'), f.NameEn);
-            loc.AddWord("Russian", f.Token.TrimStart('$'), f.NameRu);
+            // A name in brackets is the game's mark of a token it has no text for.
+            if (!f.NameEn.StartsWith("[")) loc.AddWord("English", f.Token.TrimStart('$'), f.NameEn);
+            if (!f.NameRu.StartsWith("[")) loc.AddWord("Russian", f.Token.TrimStart('$'), f.NameRu);
             if (f.Resources.Length > 0)
             {
                 piece.m_description = f.Token + "_description";

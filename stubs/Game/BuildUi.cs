@@ -193,7 +193,8 @@ public class BuildUi : MonoBehaviour
     public GameObject m_pieceButtonPrefab;
     public BuildUiFavoritesDropdown m_favoritesDropdown;
     public BuildUiPieceButton m_hoveredButton;
-    private readonly List<BuildUiPieceButton> pool = new List<BuildUiPieceButton>();
+    // The cells of each container, reused from one list to the next.
+    private List<BuildUiPieceButton> Pool(RectTransform parent) => parent.Cast<Transform>().Select(t => t.GetComponent<BuildUiPieceButton>()).Where(b => b != null).ToList();
     private readonly List<Button> tabs = new List<Button>();
 
     private void Awake()
@@ -323,17 +324,19 @@ public class BuildUi : MonoBehaviour
         var pieces = new List<Piece>();
         m_pieceLists[m_currentPieceList].GetAvailablePiecesWithTag(m_currentTagId, Player.m_localPlayer != null ? Player.m_localPlayer.m_buildPieces : null, pieces);
         m_pieceButtons.Clear();
-        for (int i = 0; i < Math.Max(pieces.Count, pool.Count); i++)
+        var used = new Dictionary<RectTransform, int> { [m_pieceButtonsContainer] = 0, [m_specialButtonsContainer] = 0 };
+        foreach (var piece in pieces)
         {
-            if (i == pool.Count) pool.Add(Instantiate(m_pieceButtonPrefab, m_pieceButtonsContainer).GetComponent<BuildUiPieceButton>());
-            var button = pool[i];
-            button.gameObject.SetActive(i < pieces.Count);
-            if (i >= pieces.Count) continue;
-            bool special = pieces[i].m_repairPiece || pieces[i].m_removePiece;
-            button.transform.SetParent(special ? m_specialButtonsContainer : m_pieceButtonsContainer, false);
-            button.Setup(pieces[i], this);
-            m_pieceButtons.Add(button);
+            var parent = piece.m_repairPiece || piece.m_removePiece ? m_specialButtonsContainer : m_pieceButtonsContainer;
+            var pool = Pool(parent);
+            int i = used[parent]++;
+            if (i == pool.Count) pool.Add(Instantiate(m_pieceButtonPrefab, parent).GetComponent<BuildUiPieceButton>());
+            pool[i].gameObject.SetActive(true);
+            pool[i].Setup(piece, this);
+            m_pieceButtons.Add(pool[i]);
         }
+        foreach (var parent in used.Keys)
+            foreach (var idle in Pool(parent).Skip(used[parent])) idle.gameObject.SetActive(false);
         LayoutRebuilder.ForceRebuildLayoutImmediate(m_pieceButtonsContainer);
         UpdateSearch();
     }
