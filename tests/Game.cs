@@ -43,11 +43,13 @@ internal static class Game
 
     internal static Piece Piece(string prefab) => World.Piece(prefab);
 
-    // A new start of the host in its own process and folder, with the given settings file.
-    internal static string Restart(string cfg, params string[] lines)
+    // A new start of the host in its own process and folder, with the given settings file and red art beside the plug-in.
+    internal static string Restart(string cfg, string[] art, params string[] lines)
     {
         var dir = Directory.CreateTempSubdirectory("buildmenu").FullName;
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins", "icons"));
+        foreach (var name in art) File.Copy(Path.Combine(Data, "red.png"), Path.Combine(dir, "BepInEx", "plugins", "icons", name + ".png"));
         File.WriteAllText(Path.Combine(dir, "BepInEx", "config", Plugin.Guid + ".cfg"), cfg);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
         start.ArgumentList.Add(typeof(World).Assembly.Location);

@@ -17,7 +17,7 @@ public class JobTests
         Assert.Contains("Grid.CellSize = 6", Run("set Grid.CellSize 9"));
         Assert.Contains("window 1500x800 at -60,-15", Open("set General.WindowSize 0", "frames 31"));
 
-        var off = Restart("[General]\nEnabled = false\n", "open", "show");
+        var off = Restart("[General]\nEnabled = false\n", [], "open", "show");
         Assert.Contains("tabs: [Categories] Materials Recent Favourites", off);
         Assert.Contains("tag BuildingWorkbench", off);
         Assert.DoesNotContain("bar scale", off);
