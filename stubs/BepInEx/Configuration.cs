@@ -113,7 +113,6 @@ public class ConfigFile
     }
     public string ConfigFilePath { get; }
     public event EventHandler<SettingChangedEventArgs> SettingChanged;
-    public ConfigEntryBase this[ConfigDefinition key] => entries[key];
     public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
         Bind(section, key, defaultValue, new ConfigDescription(description));

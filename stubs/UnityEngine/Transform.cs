@@ -25,7 +25,6 @@ namespace UnityEngine
         }
 
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => up == null ? 0 : up.children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {

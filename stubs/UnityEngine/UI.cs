@@ -49,7 +49,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
     }
 
     public class Selectable : MonoBehaviour
