@@ -192,7 +192,6 @@ public class BuildUi : MonoBehaviour
     public GameObject m_tagButtonPrefab;
     public GameObject m_pieceButtonPrefab;
     public BuildUiFavoritesDropdown m_favoritesDropdown;
-    public BuildUiPieceButton m_hoveredButton;
     // The cells of each container, reused from one list to the next.
     private List<BuildUiPieceButton> Pool(RectTransform parent) => parent.Cast<Transform>().Select(t => t.GetComponent<BuildUiPieceButton>()).Where(b => b != null).ToList();
     private readonly List<Button> tabs = new List<Button>();
@@ -352,7 +351,7 @@ public class BuildUi : MonoBehaviour
         ConfigureButtonNavigation();
     }
 
-    public void OnHoverPiece(BuildUiPieceButton button) => m_hoveredButton = button;
+    public void OnHoverPiece(BuildUiPieceButton button) { }
 
     // Gamepad navigation between the cells is not modelled: there is no input system here.
     public void ConfigureButtonNavigation() { }

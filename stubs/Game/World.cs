@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
-public enum GlobalKeys { NoBuildCost }
+public enum GlobalKeys { NoBuildCost, NoCraftCost }
 
 public class Piece : MonoBehaviour
 {
@@ -39,7 +39,8 @@ public class Piece : MonoBehaviour
     public bool m_groundPiece, m_groundOnly, m_waterPiece, m_isUpgrade, m_enabled = true, m_repairPiece, m_removePiece;
 
     // The world key under which this piece costs nothing.
-    public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
+    public GlobalKeys m_freeBuildKey = GlobalKeys.NoCraftCost;
+    public GlobalKeys FreeBuildKey() => m_freeBuildKey;
 }
 
 public class PieceTable : MonoBehaviour

@@ -70,7 +70,6 @@ namespace UnityEngine
             All.Add(this);
             foreach (var t in components) if (t != typeof(RectTransform) && t != typeof(Transform)) AddComponent(t);
         }
-        public GameObject() : this("New Game Object") { }
 
         private void Attach(Component c) { c.gameObject = this; components.Add(c); }
 
@@ -200,7 +199,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);

@@ -14,8 +14,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => up; set => SetParent(value); }
-        public void SetParent(Transform p) => SetParent(p, true);
+        public Transform parent => up;
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, up)) return;

@@ -49,7 +49,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor;
+        public Color highlightedColor, pressedColor, selectedColor;
     }
 
     public class Selectable : MonoBehaviour
@@ -58,7 +58,7 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
-        public ColorBlock colors { get; set; } = new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white };
+        public ColorBlock colors { get; set; } = new ColorBlock { highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white };
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
     }
 
