@@ -19,7 +19,6 @@ namespace Host
     {
         internal BuildUi Ui;
         internal Player Player;
-        internal string Folder;
         internal readonly List<(PieceFacts Facts, string Row)> Rows = new List<(PieceFacts, string)>();
         private readonly GameObject prefabs = new GameObject("Prefabs");
         private ObjectDB objectDb;
@@ -166,15 +165,6 @@ namespace Host
             table.m_pieces.Add(go);
             if (!table.m_categories.Contains(piece.m_category)) table.m_categories.Add(piece.m_category);
             scene.m_prefabs.Add(go);
-        }
-
-        // A text in the given language, leaving the selected one as it was.
-        internal string In(string language, string text)
-        {
-            var loc = Localization.instance;
-            var was = loc.GetSelectedLanguage();
-            loc.SetLanguage(language);
-            try { return loc.Localize(text); } finally { loc.SetLanguage(was); }
         }
 
         // Runs one command and gives back all it printed, the plug-ins' log included.

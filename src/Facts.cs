@@ -144,8 +144,7 @@ namespace BuildMenu
             "TimedDestruction", "InstanceRenderer", "Odin", "PieceBuildable"
         };
 
-        // The English name needs a lookup of its own; without one it stays empty.
-        public static PieceFacts Read(Piece piece, string tool, Func<string, string> localize, Func<string, string> english = null)
+        public static PieceFacts Read(Piece piece, string tool, Func<string, string> localize)
         {
             var go = piece.gameObject;
             var facts = new PieceFacts
@@ -154,7 +153,6 @@ namespace BuildMenu
                 Prefab = go.name,
                 Token = piece.m_name,
                 NameRu = localize(piece.m_name),
-                NameEn = english != null ? english(piece.m_name) : "",
                 CategoryId = (int)piece.m_category,
                 Category = piece.m_category.ToString(),
                 Usage = string.Join("|", Enum.GetValues(typeof(Piece.UsageTagFlags)).Cast<Piece.UsageTagFlags>()

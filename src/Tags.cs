@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Stopwatch = System.Diagnostics.Stopwatch;
@@ -18,7 +17,7 @@ namespace BuildMenu
 
         internal static void Decorate(BuildUiTagButton button)
         {
-            if (button == null || button.m_label == null) return;
+            if (button == null) return;
             Clock.Start();
             try { Body(button); } finally { Clock.Stop(); }
         }
