@@ -43,6 +43,15 @@ internal static class Game
 
     internal static Piece Piece(string prefab) => World.Piece(prefab);
 
+    // A text in the given language, leaving the selected one as it was.
+    internal static string In(string language, string text)
+    {
+        var loc = Localization.instance;
+        var was = loc.GetSelectedLanguage();
+        loc.SetLanguage(language);
+        try { return loc.Localize(text); } finally { loc.SetLanguage(was); }
+    }
+
     // A new start of the host in its own process and folder, with the given settings file and red art beside the plug-in.
     internal static string Restart(string cfg, string[] art, params string[] lines)
     {

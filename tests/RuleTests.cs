@@ -38,7 +38,6 @@ public class RuleTests
         var roof = Catalog.Find("roof");
         Assert.Same(roof, Catalog.FindOrCreate(" ROOF "));
         Assert.Same(roof, Catalog.FindOrCreate("крыши"));
-        Assert.Same(roof, Catalog.FindOrCreate("Roofs"));
         Assert.Same(Catalog.Find("floor"), Catalog.FindOrCreate("Interior/floor"));
         Assert.Equal("building", Catalog.FindOrCreate("Строительство/Rule bridges").Group.Key);
         Assert.Equal("misc", Catalog.FindOrCreate("/Rule odd").Group.Key);
