@@ -249,9 +249,9 @@ internal static class Preview {
         if (shown != piece.gameObject.name || model == null) {
             if (model != null) {
                 // The sphere entry goes first, so the dictionary holds only copies that still
-                // exist.
+                // exist. Immediate, so the old copy is not drawn beside the new one this frame.
                 spheres.Remove(model.GetInstanceID());
-                Object.Destroy(model);
+                Object.DestroyImmediate(model);
             }
             model = Copy(piece.gameObject);
             shown = piece.gameObject.name;
@@ -369,6 +369,7 @@ internal static class Preview {
         }
         Setup();
         string key = piece.gameObject.name;
+        Drop(key); // a still that lost its contents is freed and leaves the use list before it is retaken
         RenderTexture still = new RenderTexture(size, size, 0, RenderTextureFormat.ARGB32) { name = "BuildMenu still " + key };
         still.Create();
         // The temporary carries 24-bit depth and 4x multisampling. The kept still has no depth, to

@@ -115,6 +115,10 @@ public class JobTests
         Assert.Contains("tip icon bed", Run("set Tooltip.Preview3D false", "show"));
         Assert.Contains("tip icon mud_road", Run("tool Hoe", "set Tooltip.Preview3D true", "hover mud_road", "show"));
         Assert.Contains("tip model", Run("set Tooltip.GroundPreview3D true", "show"));
+        // Another piece shown within the same frame leaves one copy to be drawn.
+        Preview.Show(Piece("woodwall"));
+        var rig = UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.Camera>().First().transform.parent;
+        Assert.Single(rig.Cast<UnityEngine.Transform>(), t => t.name.StartsWith("model ") && t.gameObject.activeSelf);
         Assert.Contains("tip hidden", Run("hover -", "show"));
         Assert.Contains("tip hidden", Open("hover piece_repair"));
     }
