@@ -125,9 +125,11 @@ namespace BuildMenu
             // names.
             if (g == null) { g = new Group { Key = group, Ru = group, En = group }; Groups.Add(g); }
 
-            // The name is tried as a key first, so "Interior/floor" returns the existing Floors
-            // subsection under building, not a new one.
-            return Find(name) ?? AddSub(g, name, name, name);
+            // The name is tried as a key first, then as a name, so "Interior/floor" and
+            // "Interior/Floors" return the existing Floors subsection under building, not a new one.
+            return Find(name) ?? Groups.SelectMany(x => x.Subs).FirstOrDefault(
+                x => string.Equals(x.Ru, name, StringComparison.OrdinalIgnoreCase)
+                  || string.Equals(x.En, name, StringComparison.OrdinalIgnoreCase)) ?? AddSub(g, name, name, name);
         }
 
         /// <summary>True if any of the given parts occurs anywhere in the text.</summary>

@@ -38,6 +38,8 @@ namespace BuildMenu
         private static Type extendApi;
         private static Button extendMode;
         private static bool materialsStale = true;
+        // Kept so a window built again replaces its handler instead of adding one more.
+        private static Action materialsChanged;
         private static readonly List<Action> sayAgain = new List<Action>();
         private static readonly List<(Func<ConfigEntry<bool>> entry, GameObject on)> ticks =
             new List<(Func<ConfigEntry<bool>>, GameObject)>();
@@ -310,7 +312,8 @@ namespace BuildMenu
             rowItems.childControlWidth = rowItems.childControlHeight = true;
             rowItems.childForceExpandWidth = rowItems.childForceExpandHeight = false;
             materialRow.gameObject.SetActive(false);
-            Materials.Changed += () =>
+            Materials.Changed -= materialsChanged;
+            Materials.Changed += materialsChanged = () =>
             {
                 RefreshMaterials();
                 // The handler can fire while no window is attached.
