@@ -95,35 +95,34 @@ namespace BuildMenu
             var frame = ui.transform.Find("bar") as RectTransform;
             // -15 is the same position AvoidMap starts from.
             if (frame != null) { var w = Plugin.WindowSizes[Plugin.WindowSize.Value]; frame.sizeDelta = new Vector2(w.x, w.y); frame.anchoredPosition = new Vector2(0, -15); }
-            const float categories = 290;
+            const float categories = Plugin.TagListWidth;
             // The categories: a plain list on the left edge.
-            var narrow = ui.m_tagListContainer;
-            narrow.anchorMin = new Vector2(0, narrow.anchorMin.y);
-            narrow.anchorMax = new Vector2(0, narrow.anchorMax.y);
-            narrow.pivot = new Vector2(0, 0.5f);
-            narrow.anchoredPosition = new Vector2(0, narrow.anchoredPosition.y);
-            narrow.sizeDelta = new Vector2(categories, narrow.sizeDelta.y);
-            var row = narrow.Find("LayoutGroup") as RectTransform;
+            var tagList = ui.m_tagListContainer;
+            tagList.anchorMin = new Vector2(0, tagList.anchorMin.y);
+            tagList.anchorMax = new Vector2(0, tagList.anchorMax.y);
+            tagList.pivot = new Vector2(0, 0.5f);
+            tagList.anchoredPosition = new Vector2(0, tagList.anchoredPosition.y);
+            tagList.sizeDelta = new Vector2(categories, tagList.sizeDelta.y);
+            var row = tagList.Find("LayoutGroup") as RectTransform;
             if (row != null)
             {
                 row.anchorMin = row.anchorMax = row.pivot = new Vector2(0.5f, 1);
                 row.anchoredPosition = new Vector2(0, -2);
-                row.sizeDelta = new Vector2(categories, row.sizeDelta.y);
                 row.sizeDelta = new Vector2(categories, 44);
-                var entered = ui.m_searchField.GetComponent<LayoutElement>();
-                if (entered != null)
+                var searchSize = ui.m_searchField.GetComponent<LayoutElement>();
+                if (searchSize != null)
                 {
                     // 290 - 44 - 10 = 236 leaves room for the 44 wide button beside it and a 10
                     // gap.
-                    entered.preferredWidth = categories - 44 - 10;
-                    entered.preferredHeight = entered.minHeight = 44;
+                    searchSize.preferredWidth = categories - 44 - 10;
+                    searchSize.preferredHeight = searchSize.minHeight = 44;
                 }
                 foreach (var label in ui.m_searchField.GetComponentsInChildren<TMP_Text>(true))
                     label.fontSize = 22;
-                var chest = ui.m_specialButtonsContainer;
-                var frameSize = chest.GetComponent<LayoutElement>();
-                if (frameSize != null) { frameSize.preferredWidth = frameSize.minWidth = 44; frameSize.preferredHeight = frameSize.minHeight = 44; }
-                chest.sizeDelta = new Vector2(44, 44);
+                var special = ui.m_specialButtonsContainer;
+                var specialSize = special.GetComponent<LayoutElement>();
+                if (specialSize != null) { specialSize.preferredWidth = specialSize.minWidth = 44; specialSize.preferredHeight = specialSize.minHeight = 44; }
+                special.sizeDelta = new Vector2(44, 44);
                 var strip = (RectTransform)ui.m_tagListScrollRect.transform;
                 // This keeps 52 free above the list for the search row; BuildBar returns it once
                 // the row moves.
@@ -186,10 +185,10 @@ namespace BuildMenu
         private static void BuildBar()
         {
             var frame = Ui.transform.Find("bar") as RectTransform;
-            var cats = Ui.m_tabContainer;
-            foreach (Transform ours in cats) if (ours.GetComponent<Button>() != null) ours.gameObject.SetActive(false);
-            foreach (Transform sibling in cats.parent)
-                if (sibling != cats) sibling.gameObject.SetActive(false);
+            var tabs = Ui.m_tabContainer;
+            foreach (Transform tab in tabs) if (tab.GetComponent<Button>() != null) tab.gameObject.SetActive(false);
+            foreach (Transform sibling in tabs.parent)
+                if (sibling != tabs) sibling.gameObject.SetActive(false);
             if (Ui.m_tabHandler != null)
                 Ui.m_tabHandler.m_keyboardNavigateLeft = Ui.m_tabHandler.m_keyboardNavigateRight =
                     Ui.m_tabHandler.m_gamepadNavigateLeft = Ui.m_tabHandler.m_gamepadNavigateRight = "";
@@ -207,11 +206,11 @@ namespace BuildMenu
             // -72 is the bar's 10 top offset, its 52 height and a 10 gap.
             if (holderFrame != null) holderFrame.offsetMax = new Vector2(holderFrame.offsetMax.x, -72);
             // The search row moves into the bar.
-            var grid = Ui.m_tagListContainer.Find("LayoutGroup") as RectTransform;
-            if (grid != null)
+            var searchRow = Ui.m_tagListContainer.Find("LayoutGroup") as RectTransform;
+            if (searchRow != null)
             {
-                grid.SetParent(bar, false);
-                Fit(grid.gameObject, 290, 44);
+                searchRow.SetParent(bar, false);
+                Fit(searchRow.gameObject, Plugin.TagListWidth, 44);
                 var list = (RectTransform)Ui.m_tagListScrollRect.transform;
                 // The search row now lives in the bar, so the list regains the 52 kept free for it
                 // in Layout.
@@ -357,8 +356,8 @@ namespace BuildMenu
             float shelf = room - 18 - gap - (wing > 0 ? wing + 16 : 0);
             bar.sizeDelta = new Vector2(natural, BarHeight);
             // Scaled as a whole: the buttons keep their shapes.
-            float sca = shelf > 0 && natural > shelf ? shelf / natural : 1;
-            bar.localScale = new Vector3(sca, sca, 1);
+            float scale = shelf > 0 && natural > shelf ? shelf / natural : 1;
+            bar.localScale = new Vector3(scale, scale, 1);
         }
         // How far the map reaches in from the right edge of the space.
         private static float MapInset(RectTransform frame)
@@ -413,10 +412,10 @@ namespace BuildMenu
             float right = left + width;
             // This is the frame's upper edge in the space: the anchor plus the offset, plus the
             // part of the height above the pivot.
-            float bottom = anchored.y + at.y + (1 - frame.pivot.y) * height;
+            float top = anchored.y + at.y + (1 - frame.pivot.y) * height;
             float cut = 0;
             foreach (var corner in MapCorners(space))
-                if (corner.y < bottom - 10 && corner.x < right)
+                if (corner.y < top - 10 && corner.x < right)
                     cut = Mathf.Max(cut, right - corner.x + 10);
             // First moved left as far as there is room, then narrowed by at
             // most 30% of the width.
@@ -457,12 +456,12 @@ namespace BuildMenu
                 // are added and extendApi stays null.
                 if (api == null || version == null || (int)version.GetValue(null) < 1) return;
                 extendApi = api;
-                var gameFrames = InventoryGui.instance;
-                var help = SmallButton(gameFrames.m_qualityLevelDown, barRight, "?");
+                var inventory = InventoryGui.instance;
+                var help = SmallButton(inventory.m_qualityLevelDown, barRight, "?");
                 Fit(help.gameObject, 40, 40);
                 help.onClick.AddListener(() => Call("ShowHelp"));
                 Tooltip(help, Read("HelpTooltip"));
-                extendMode = SmallButton(gameFrames.m_qualityLevelDown, barRight, Read("ModeLabel"));
+                extendMode = SmallButton(inventory.m_qualityLevelDown, barRight, Read("ModeLabel"));
                 Fit(extendMode.gameObject, 48, 40);
                 // The label is read again right after the mode change, not at the next
                 // quarter-second poll.
@@ -563,15 +562,15 @@ namespace BuildMenu
         {
             var prefab = InventoryGui.instance.m_craftButton;
             var label = Plugin.T(ru, en);
-            var good = UnityEngine.Object.Instantiate(prefab.gameObject, parent);
-            good.name = "BuildMenu " + label;
-            good.SetActive(true);
-            foreach (var tip in good.GetComponentsInChildren<UITooltip>(true)) UnityEngine.Object.Destroy(tip);
-            var btn = good.GetComponent<Button>();
+            var go = UnityEngine.Object.Instantiate(prefab.gameObject, parent);
+            go.name = "BuildMenu " + label;
+            go.SetActive(true);
+            foreach (var tip in go.GetComponentsInChildren<UITooltip>(true)) UnityEngine.Object.Destroy(tip);
+            var btn = go.GetComponent<Button>();
             // A new event drops the craft button's own listeners.
             btn.onClick = new Button.ButtonClickedEvent();
             btn.interactable = true;
-            foreach (var text in good.GetComponentsInChildren<TMP_Text>(true))
+            foreach (var text in go.GetComponentsInChildren<TMP_Text>(true))
             {
                 text.text = label;
                 text.fontSize = 18;
@@ -581,7 +580,7 @@ namespace BuildMenu
                 text.rectTransform.offsetMin = new Vector2(42, 0);
                 text.rectTransform.offsetMax = new Vector2(-8, 0);
             }
-            var lead = Rect(good.transform, "icon").gameObject.AddComponent<Image>();
+            var lead = Rect(go.transform, "icon").gameObject.AddComponent<Image>();
             lead.sprite = icon;
             lead.preserveAspect = true;
             lead.raycastTarget = false;
@@ -590,13 +589,13 @@ namespace BuildMenu
             at.pivot = new Vector2(0, 0.5f);
             at.anchoredPosition = new Vector2(10, 0);
             at.sizeDelta = new Vector2(26, 26);
-            var count = good.GetComponentInChildren<TMP_Text>(true);
-            Fit(good, 0, 44);
+            var caption = go.GetComponentInChildren<TMP_Text>(true);
+            Fit(go, 0, 44);
             // The label is refitted at its text width plus 64, covering the 42 icon inset and the
             // 8 right inset. Without any text the width is a fixed 164.
-            if (count != null)
-                Say(count, ru, en, good, extra: 64, also: good.GetComponentsInChildren<TMP_Text>(true));
-            else Fit(good, 164, -1);
+            if (caption != null)
+                Say(caption, ru, en, go, extra: 64, also: go.GetComponentsInChildren<TMP_Text>(true));
+            else Fit(go, 164, -1);
             UiLook.Dress(btn.image, "button");
             return btn;
         }
@@ -633,8 +632,8 @@ namespace BuildMenu
                         MaterialButton(materialRowItems, family, null);
                     Fit(Rect(materialRowItems, "gap").gameObject, 14, 1);
                     // With no local player, null is passed as the piece table.
-                    foreach (var (path, icon, name, count) in Materials.InUse(Player.m_localPlayer != null ? Player.m_localPlayer.m_buildPieces : null))
-                        MaterialButton(materialRowItems, Materials.Family.None, path, icon,
+                    foreach (var (item, icon, name, count) in Materials.InUse(Player.m_localPlayer != null ? Player.m_localPlayer.m_buildPieces : null))
+                        MaterialButton(materialRowItems, Materials.Family.None, item, icon,
                             $"{name} ({count})");
                 }
             }
@@ -983,10 +982,10 @@ namespace BuildMenu
             // (38–104). It ends 18 above the bottom, over the 16 high prefab line.
             desc.offsetMin = new Vector2(0, 18); desc.offsetMax = new Vector2(0, -110);
             tipPrefab = Text(info, "prefab", 13, TextAlignmentOptions.Bottom, new Color(0.6f, 0.6f, 0.6f));
-            var gameRow = (RectTransform)tipPrefab.transform;
-            gameRow.anchorMin = new Vector2(0, 0); gameRow.anchorMax = new Vector2(1, 0);
-            gameRow.pivot = new Vector2(0.5f, 0);
-            gameRow.sizeDelta = new Vector2(0, 16); gameRow.anchoredPosition = Vector2.zero;
+            var prefabRow = (RectTransform)tipPrefab.transform;
+            prefabRow.anchorMin = new Vector2(0, 0); prefabRow.anchorMax = new Vector2(1, 0);
+            prefabRow.pivot = new Vector2(0.5f, 0);
+            prefabRow.sizeDelta = new Vector2(0, 16); prefabRow.anchoredPosition = Vector2.zero;
             tip.gameObject.SetActive(false);
         }
         private static RawImage tipModel;
@@ -1060,10 +1059,10 @@ namespace BuildMenu
             // Forced, so hovering a new piece at the same pointer position still repositions the
             // tip.
             Place(force: true);
-            var say = Localization.instance;
+            var localization = Localization.instance;
             tipName.text = Cells.Name(piece);
             // Comfort ends with a newline, so the description starts on the next line.
-            tipDesc.text = Comfort(piece) + (string.IsNullOrEmpty(piece.m_description) ? "" : say.Localize(piece.m_description));
+            tipDesc.text = Comfort(piece) + (string.IsNullOrEmpty(piece.m_description) ? "" : localization.Localize(piece.m_description));
             // The source, and with the setting on the prefab name and sorting keys.
             var source = Merge.Source(piece);
             tipPrefab.gameObject.SetActive(Plugin.ShowPrefab.Value || source != null);
@@ -1115,7 +1114,7 @@ namespace BuildMenu
             // old window.
             reqItems.RemoveAll(g => g == null);
             // The station comes after the materials, when there is one.
-            var need = piece.m_resources ?? System.Array.Empty<Piece.Requirement>();
+            var need = piece.m_resources ?? Array.Empty<Piece.Requirement>();
             // One row per resource, plus one for the crafting station when the piece has one.
             var wanted = need.Length + (piece.m_craftingStation != null ? 1 : 0);
             // The pool only grows. Rows beyond the current piece's needs are switched off below.
