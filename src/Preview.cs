@@ -61,9 +61,9 @@ internal static class Preview {
         Object.DontDestroyOnLoad(rig);
         rig.transform.position = Place;
 
-        GameObject made = new GameObject("camera");
-        made.transform.SetParent(rig.transform, false);
-        cam = made.AddComponent<Camera>();
+        GameObject eye = new GameObject("camera");
+        eye.transform.SetParent(rig.transform, false);
+        cam = eye.AddComponent<Camera>();
         cam.enabled = false; // rendered by hand, once per shot
         cam.cullingMask = 1 << Layer(); // this camera sees the model and nothing else
         cam.clearFlags = CameraClearFlags.SolidColor;
@@ -78,10 +78,10 @@ internal static class Preview {
 
         // A key and a fill: the model on its own, in no particular weather. The rotation is corrected
         // onto the camera at draw time, so the light keeps its angle to the camera wherever it looks from.
-        GameObject ray = new GameObject("light");
-        ray.transform.SetParent(rig.transform, false);
-        ray.transform.rotation = Quaternion.Euler(40f, -35f, 0f);
-        light = ray.AddComponent<Light>();
+        GameObject keyLight = new GameObject("light");
+        keyLight.transform.SetParent(rig.transform, false);
+        keyLight.transform.rotation = Quaternion.Euler(40f, -35f, 0f);
+        light = keyLight.AddComponent<Light>();
         light.type = LightType.Directional;
         light.intensity = 1.1f;
         light.color = new Color(1.00f, 0.95f, 0.88f);
@@ -91,10 +91,10 @@ internal static class Preview {
         // layer.
         light.enabled = false;
 
-        GameObject lit = new GameObject("fill");
-        lit.transform.SetParent(rig.transform, false);
-        lit.transform.rotation = Quaternion.Euler(20f, 150f, 0f);
-        fill = lit.AddComponent<Light>();
+        GameObject fillLight = new GameObject("fill");
+        fillLight.transform.SetParent(rig.transform, false);
+        fillLight.transform.rotation = Quaternion.Euler(20f, 150f, 0f);
+        fill = fillLight.AddComponent<Light>();
         fill.type = LightType.Directional;
         fill.intensity = 0.45f;
         fill.color = new Color(0.75f, 0.82f, 1.00f);
@@ -125,7 +125,7 @@ internal static class Preview {
             for (int i = 1; i < lods.Length; i++) {
                 foreach (Renderer r in lods[i].renderers) {
                     // A renderer that LOD0 also uses stays.
-                    if (r != null && !System.Linq.Enumerable.Contains(lods[0].renderers, r)) {
+                    if (r != null && !lods[0].renderers.Contains(r)) {
                         skip.Add(r.transform); // only in the lower levels of detail
                     }
                 }
@@ -156,11 +156,11 @@ internal static class Preview {
             part.transform.localRotation = matrix.rotation;
             part.transform.localScale = matrix.lossyScale;
             part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer shown = part.AddComponent<MeshRenderer>();
+            MeshRenderer partRenderer = part.AddComponent<MeshRenderer>();
             // The same material assets, so nothing is instantiated per copy.
-            shown.sharedMaterials = r.sharedMaterials;
-            shown.shadowCastingMode = ShadowCastingMode.Off;
-            shown.receiveShadows = false;
+            partRenderer.sharedMaterials = r.sharedMaterials;
+            partRenderer.shadowCastingMode = ShadowCastingMode.Off;
+            partRenderer.receiveShadows = false;
         }
         return holder;
     }
@@ -290,9 +290,9 @@ internal static class Preview {
     private static void Render(RenderTexture target) {
         // The key is turned with the camera, so every shot is lit from the same side of the
         // picture.
-        Quaternion outward = cam.transform.rotation * Quaternion.Euler(30f, -35f, 0f);
+        Quaternion keyRotation = cam.transform.rotation * Quaternion.Euler(30f, -35f, 0f);
         if (light != null) {
-            light.transform.rotation = outward;
+            light.transform.rotation = keyRotation;
         }
         if (fill != null) {
             fill.transform.rotation = cam.transform.rotation * Quaternion.Euler(10f, 145f, 0f);
@@ -309,7 +309,7 @@ internal static class Preview {
         RenderSettings.ambientLight = Ambient; // for what the key and fill leave dark
         // The shader sun points from the model toward the key light, so shaders that read it agree
         // with the real light.
-        Shader.SetGlobalVector(sunDir, -(outward * Vector3.forward));
+        Shader.SetGlobalVector(sunDir, -(keyRotation * Vector3.forward));
         Shader.SetGlobalColor(sunColor, Key);
         Shader.SetGlobalColor(ambientColor, Ambient);
         Shader.SetGlobalFloat(wet, 0f); // dry, whatever the weather did
