@@ -49,12 +49,12 @@ namespace BuildMenu
             while (edge > 0 && char.IsDigit(raw[edge - 1])) edge--;
             if (edge < raw.Length)
             {
-                string prefab = raw.Substring(0, edge).TrimEnd('_');
+                string stem = raw.Substring(0, edge).TrimEnd('_');
                 string level = raw.Substring(edge);
                 foreach (string other in new[] { "26", "45", "67" })
                 {
                     if (other == level) continue;
-                    foreach (string alt in new[] { prefab + other, prefab + "_" + other })
+                    foreach (string alt in new[] { stem + other, stem + "_" + other })
                     {
                         string s = loc.Localize(alt);
                         if (!s.StartsWith("[") && s.Contains(other)) return s.Replace(other, level);
@@ -102,16 +102,16 @@ namespace BuildMenu
                 rt.anchoredPosition = new Vector2(0f, -Pad);
             }
 
-            var button2 = button.GetComponent<Button>();
+            var uiButton = button.GetComponent<Button>();
             // The selected colour marks buttons already recoloured, so the colour block is not
             // reassigned on every setup.
-            if (button2 != null && button2.colors.selectedColor != Selected)
+            if (uiButton != null && uiButton.colors.selectedColor != Selected)
             {
-                var colors = button2.colors;
+                var colors = uiButton.colors;
                 colors.highlightedColor = new Color(1f, 0.78f, 0.5f);
                 colors.selectedColor = Selected;
                 colors.pressedColor = new Color(1f, 0.55f, 0.15f);
-                button2.colors = colors;
+                uiButton.colors = colors;
             }
 
             if (!looks.TryGetValue(button, out var look)) looks[button] = look = new Look();
