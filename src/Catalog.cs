@@ -175,11 +175,11 @@ namespace BuildMenu
             if (!building && (f.Tagged("Defense") || f.Has("Trap") || f.Has("Turret") || f.Has("ShieldGenerator") || f.Has("PrivateArea") || Any(words, "stake", "spike"))) return "defense";
 
             // A "Decor" tag or a decorative name only outweighs a building when no shape tag says otherwise.
-            bool silent = f.Tagged("Decor") || Starts(Names(f), "adornment", "ornament", "decoration", "украшен", "орнамент");
-            // A shape tag keeps a piece in building even when it is silent. Without one, a silent
-            // piece goes to decor.
-            if ((building && (!silent || placeable)) || (f.Tagged("Building") && !silent)) return Kind(f, placeable);
-            if (f.Tagged("Decor") || f.Tagged("Stacks") || f.Has("ItemStand") || f.Has("ArmorStand") || f.Has("Sign") || Any(f.Comfort, "Banner", "Carpet", "Display", "Decor", "Garland") || silent) return "decor";
+            bool decorative = f.Tagged("Decor") || Starts(Names(f), "adornment", "ornament", "decoration", "украшен", "орнамент");
+            // A shape tag keeps a piece in building even when it is decorative. Without one, a
+            // decorative piece goes to decor.
+            if ((building && (!decorative || placeable)) || (f.Tagged("Building") && !decorative)) return Kind(f, placeable);
+            if (f.Tagged("Decor") || f.Tagged("Stacks") || f.Has("ItemStand") || f.Has("ArmorStand") || f.Has("Sign") || Any(f.Comfort, "Banner", "Carpet", "Display", "Decor", "Garland") || decorative) return "decor";
             if (f.Tagged("Defense")) return "defense";
             return "misc";
         }
