@@ -42,13 +42,13 @@ internal static class Merge
         ObjectDB odb = ObjectDB.instance;
         if (odb == null) return;
 
-        PieceTable h = odb.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
-        if (h == null) return;
+        PieceTable hammerTable = odb.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
+        if (hammerTable == null) return;
         // A different hammer table no longer holds the pieces added earlier. Forgetting them and
         // setting dirty makes every enabled tool add its pieces again.
-        if (h != hammer)
+        if (hammerTable != hammer)
         {
-            hammer = h;
+            hammer = hammerTable;
             dirty = true;
             foreach (Tool t in tools.Values) t.Added.Clear();   // their pieces were removed with the old table
             sourceOf.Clear();

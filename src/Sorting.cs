@@ -51,10 +51,10 @@ internal static class Sorting {
             // The list is never left empty, so Main can index [0].
             got.Add(Catalog.Find("misc"));
         }
-        Sub by = Merge.SubOf(piece);
+        Sub toolSub = Merge.SubOf(piece);
         // Appended last, so it never takes the main slot.
-        if (by != null && !got.Contains(by)) {
-            got.Add(by);
+        if (toolSub != null && !got.Contains(toolSub)) {
+            got.Add(toolSub);
         }
         cache[name] = got;
         return got;
