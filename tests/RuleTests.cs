@@ -4,7 +4,7 @@ using static BuildMenu.Tests.Game;
 
 namespace BuildMenu.Tests;
 
-// The rules the jobs rest on, one test a part, with the branches that decide between them.
+// The rules the menu rests on, one test a part, with the branches that decide between them.
 public class RuleTests
 {
     private static PieceFacts Facts(string components, string usage, string name, float x = 0, float y = 0, float z = 0) =>

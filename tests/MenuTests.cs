@@ -4,8 +4,8 @@ using static BuildMenu.Tests.Game;
 
 namespace BuildMenu.Tests;
 
-// One test a job of DESIGN.md, through the host's world and commands with the real patches.
-public class JobTests
+// One test for each thing the menu does, through the host's world and commands with the real patches.
+public class MenuTests
 {
     private static readonly string[] Roofs = { "wood_roof", "wood_roof_45", "wood_roof_icorner", "wood_roof_67" };
 
