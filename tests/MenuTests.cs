@@ -141,6 +141,7 @@ public class MenuTests
         shown = Run("click Stone (", "show");
         Assert.Equal(new[] { "smelter", "charcoal_kiln", "stone_slab", "stone_wall_1x1", "glass_window", "stone_arch", "portal_stone" }, Cells(shown));
         Assert.Contains("*Stone (Stone (", shown);
+        Run("click material#1"); // folded again, as the next test's fresh start has it
     }
 
     [Fact]
